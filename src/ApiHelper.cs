@@ -19,26 +19,26 @@ internal static class ApiHelper
                     return output;
                 }
                 if (width == 0 && height == 0) {
-                    width = image.Width;
-                    height = image.Height;
+                    width = (int)image.Width;
+                    height = (int)image.Height;
                 }
                 else {
                     if (width == 0)
                     {
-                        width = image.Width * height / image.Height;
+                        width = (int)(image.Width * height / image.Height);
                     }
                     if (height == 0)
                     {
-                        height = image.Height * width / image.Width;
+                        height = (int)(image.Height * width / image.Width);
                     }
                 }
                 if (quality == 0)
                 {
                     quality = 100;
                 }
-                image.Quality = quality;
-                image.Scale(width, height);
-                image.Extent(width, height, Gravity.Center, MagickColors.Transparent);
+                image.Quality = (uint)quality;
+                image.Scale((uint)width, (uint)height);
+                image.Extent((uint)width, (uint)height, Gravity.Center, MagickColors.Transparent);
                 image.Write(output, format);
                 output.Position = 0;
                 return output;

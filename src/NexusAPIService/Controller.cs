@@ -399,8 +399,8 @@ namespace NexusAPIService
 
                 (string awb, decimal total) awbre_si_plata = comportament switch
                 {
-                    "FAN" => await FanCourier.GenerareAWBAsync(sqlConnection, comanda, transportator, imprumut, createEvent: true).ConfigureAwait(false),
-                    "DPD" => await Dpd.GenerareAWBAsync(sqlConnection, comanda, transportator, imprumut, createEvent: true).ConfigureAwait(false),
+                    "FAN" => await FanCourier.GenerareAWBAsync(sqlConnection, comanda, transportator, imprumut, arhivare: true).ConfigureAwait(false),
+                    "DPD" => await DpdWaybillService.GenerareAWBAsync(sqlConnection, comanda, transportator, imprumut, arhivare: true).ConfigureAwait(false),
 
                     "SAM" => await Sameday.GenerareAWBAsync(sqlConnection, comanda, transportator, imprumut, true).ConfigureAwait(false),
                     "EMAGRON" => await Emag.GenerareAWBAsync(sqlConnection, comanda, transportator, imprumut, true).ConfigureAwait(false),//emag poate genera AWB pt civa curieri
@@ -438,7 +438,7 @@ namespace NexusAPIService
                 short transportator = body.GetProperty("TRANSPORTATOR").GetInt16();
                 decimal imprumut = body.GetProperty("IMPRUMUT").GetDecimal();
 
-                (string awb, decimal total) awbre_si_plata = await FanCourier.GenerareAWBAsync(sqlConnection, comanda, transportator, imprumut, createEvent: true).ConfigureAwait(false);
+                (string awb, decimal total) awbre_si_plata = await FanCourier.GenerareAWBAsync(sqlConnection, comanda, transportator, imprumut, arhivare: true).ConfigureAwait(false);
 
                 return Ok(new ResponseMessageStruct { IsError = false, Message = ResourceStrings.GetString(724713253), Result = System.Text.Json.JsonSerializer.Serialize(new { awbre_si_plata.awb, suma_plata = awbre_si_plata.total }) });
             }

@@ -52,7 +52,7 @@ namespace NexusAPIService
                     // The waybill is stored before the PDF is requested. A failure while printing
                     // or logging then leaves it recorded, though the caller still gets the
                     // exception.
-                    await Sql.ExecuteNonQueryAsync("sp_ContComanda_Expeditii_ETransport", sqlParameters, commandType: CommandType.StoredProcedure, conexiune: conexiune);
+                    await Sql.ExecuteNonQueryAsync("sp_ContComanda_Expeditii_ETransport", sqlParameters, commandType: CommandType.StoredProcedure, sqlConnection: conexiune);
 
                     // generare PDF AWB
                     if (arhivare)
@@ -81,7 +81,7 @@ namespace NexusAPIService
                         {
                             new SqlParameter("json", JsonConvert.SerializeObject(req))
                         };
-                        await Sql.ExecuteNonQueryAsync("sp_Awb_InregistrareApel", parameters, commandType: CommandType.StoredProcedure, conexiune: conexiune);
+                        await Sql.ExecuteNonQueryAsync("sp_Awb_InregistrareApel", parameters, commandType: CommandType.StoredProcedure, sqlConnection: conexiune);
                     }
                 }
 
@@ -108,7 +108,7 @@ namespace NexusAPIService
             // The function is qualified with the database of the given connection because the
             // query is not run on that connection. Only rows with status 'Nou' are returned, so an
             // already processed shipment is not found.
-            DataTable expeditii = await Sql.ExecuteQueryAsync("SELECT * FROM " + conexiune.Database + ".dbo.udf_Sync_DPD(@al_logistica, @pl_logistica, @id_logistica) WHERE status = 'Nou'", sqlParameters: sqlParameters);
+            DataTable expeditii = await Sql.ExecuteQueryAsync("SELECT * FROM " + conexiune.Database + ".dbo.udf_Sync_DPD(@al_logistica, @pl_logistica, @id_logistica) WHERE status = 'Nou'", parametri: sqlParameters);
 
             // No matching row throws with the three keys. If there are several, only the first is
             // used.
