@@ -1,0 +1,67 @@
+using System.Net;
+using Microsoft.Data.SqlClient;
+
+namespace NexusAPIService.Tests
+{
+    [Collection("service")]
+    public sealed class ServiceTests
+    {
+        private readonly ServiceFixture service;
+
+        public ServiceTests(ServiceFixture service) { this.service = service; }
+
+        [Fact]
+        public async Task HealthRouteAnswersOkByGetAndPostOverHttpAndHttps()
+        {
+            foreach (string url in new[] { $"http://127.0.0.1:{service.PortHttp}/api", $"https://localhost:{service.PortHttps}/api" })
+            {
+                Assert.Equal("OK", await service.Client.GetStringAsync(url));
+                using HttpResponseMessage posted = await service.Client.PostAsync(url, null);
+                Assert.Equal(HttpStatusCode.OK, posted.StatusCode);
+                Assert.Equal("OK", await posted.Content.ReadAsStringAsync());
+            }
+        }
+
+        [Fact]
+        public async Task AuthorizedRouteWithoutCredentialsAnswers401()
+        {
+            using HttpResponseMessage response = await service.Client.GetAsync($"http://127.0.0.1:{service.PortHttp}/api/v1/ping");
+            Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        }
+
+        [Fact]
+        public async Task LoggedErrorLandsInTheLogTable()
+        {
+            const string query = "SELECT COUNT(*) FROM [dbo].[Log] WHERE [Level] = 'Error' AND [Message] = @message";
+            using var connection = new SqlConnection(ServiceFixture.ConnectionString);
+            await connection.OpenAsync();
+            async Task<int> CountAsync()
+            {
+                using var command = new SqlCommand(query, connection);
+                command.Parameters.AddWithValue("message", "nou gasit");
+                return Convert.ToInt32(await command.ExecuteScalarAsync());
+            }
+            int before = await CountAsync();
+
+            using HttpResponseMessage response = await service.Client.GetAsync($"http://127.0.0.1:{service.PortHttp}/api/v3/areq/{Guid.NewGuid()}");
+
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            while (await CountAsync() == before && DateTime.UtcNow < deadline)
+            {
+                await Task.Delay(200);
+            }
+            Assert.Equal(before + 1, await CountAsync());
+        }
+    }
+
+    public sealed class StartTests
+    {
+        [Fact]
+        public void ExitsWithMinusOneWhenTheDatabaseCannotBeReached()
+        {
+            using var process = ServiceFixture.Start("--server=nosuchhost");
+            Assert.True(process.WaitForExit(120_000));
+            Assert.Equal(255, process.ExitCode);
+        }
+    }
+}
