@@ -23,7 +23,7 @@ mkdir "$work/pg"
 as_postgres "$pgbin/initdb" -D "$work/pg" -U postgres --auth-local=trust --auth-host=scram-sha-256 >/dev/null
 as_postgres "$pgbin/pg_ctl" -D "$work/pg" -l "$work/pg/server.log" -w start \
   -o "-p $pgport -k $work/pg -c listen_addresses=127.0.0.1" >/dev/null
-as_postgres "$pgbin/psql" -h "$work/pg" -p "$pgport" -U postgres -d postgres -q -v ON_ERROR_STOP=1 -f "$here/nexus.sql" >/dev/null
+as_postgres "$pgbin/psql" -h "$work/pg" -p "$pgport" -U postgres -d postgres -q -v ON_ERROR_STOP=1 < "$here/nexus.sql" >/dev/null
 
 cd "$work"
 openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.pem -days 2 -subj "/CN=TdsServer test CA" 2>/dev/null
