@@ -12,7 +12,7 @@ chmod 755 "$work"
 tds=
 as_postgres() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
 stop() {
-  if [ -n "$tds" ]; then kill "$tds" 2>/dev/null; wait "$tds" 2>/dev/null || true; fi
+  if [ -n "$tds" ]; then kill "$tds" 2>/dev/null || true; wait "$tds" 2>/dev/null || true; fi
   as_postgres "$pgbin/pg_ctl" -D "$work/pg" -m fast -w stop >/dev/null 2>&1 || true
   rm -rf "$work"
 }
@@ -34,8 +34,16 @@ openssl pkcs12 -export -in server.pem -inkey server.key -out server.pfx -passout
 cd - >/dev/null
 
 dotnet build "$here/TdsServer" -c Release -v quiet -nologo -o "$work/tds" >/dev/null
-dotnet "$work/tds/TdsServer.dll" "Host=127.0.0.1;Port=$pgport;Database=nexus" "$work/server.pfx" &
+setsid dotnet "$work/tds/TdsServer.dll" "Host=127.0.0.1;Port=$pgport;Database=nexus" "$work/server.pfx" &
 tds=$!
 for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null && break; sleep 0.1; done
 
-SSL_CERT_FILE="$work/ca.pem" "$@"
+# The command runs in the background so that an interrupt or a stop reaches it before the
+# clean-up above.
+SSL_CERT_FILE="$work/ca.pem" "$@" &
+command=$!
+trap 'kill "$command" 2>/dev/null' INT TERM
+status=0
+wait "$command" || status=$?
+while kill -0 "$command" 2>/dev/null; do wait "$command" || status=$?; done
+exit "$status"
