@@ -1,6 +1,7 @@
 // Stand-in for SQL Server (stubs/ only): turns the T-SQL that the service sends into PostgreSQL.
-// Only what the service sends is translated: bracketed and three-part names, TOP(n), SET and
-// stored-procedure calls; @parameters are left for Npgsql.
+// Only what the service and its log sink send is translated: bracketed and three-part names,
+// TOP(n), SET, stored-procedure calls, the sink's IF ... BEGIN ... END table checks and
+// SqlBulkCopy's metadata query; @parameters are left for Npgsql.
 using System.Text;
 using System.Text.RegularExpressions;
 
