@@ -104,7 +104,9 @@ namespace TdsServer
         /// </summary>
         private static List<Column> Columns(NpgsqlDataReader reader, List<object[]> rows)
         {
-            var schema = reader.GetColumnSchema();
+            // Only a decimal column needs the schema (its precision and scale), which costs Npgsql a
+            // catalog query.
+            System.Collections.ObjectModel.ReadOnlyCollection<Npgsql.Schema.NpgsqlDbColumn> schema = null;
             var columns = new List<Column>();
             for (int i = 0; i < reader.FieldCount; i++)
             {
@@ -125,6 +127,7 @@ namespace TdsServer
                 {
                     column.Type = 0x6A;
                     int index = i;
+                    schema ??= reader.GetColumnSchema();
                     int scale = schema[i].NumericScale ?? rows.Select(row => row[index] is decimal d ? d.Scale : 0).DefaultIfEmpty(0).Max();
                     column.Precision = (byte)(schema[i].NumericPrecision ?? 38);
                     column.Scale = (byte)scale;

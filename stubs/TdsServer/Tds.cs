@@ -133,10 +133,10 @@ namespace TdsServer
 
         public void Append(Tokens other) => writer.Write(other.ToArray());
 
-        private void BVarChar(string value)
+        private static void BVarChar(BinaryWriter w, string value)
         {
-            writer.Write((byte)value.Length);
-            writer.Write(Encoding.Unicode.GetBytes(value));
+            w.Write((byte)value.Length);
+            w.Write(Encoding.Unicode.GetBytes(value));
         }
 
         /// <summary>Writes a token whose body starts with its 2-byte length.</summary>
@@ -152,10 +152,8 @@ namespace TdsServer
         public void EnvChange(byte type, string newValue, string oldValue) => Sized(0xE3, w =>
         {
             w.Write(type);
-            w.Write((byte)newValue.Length);
-            w.Write(Encoding.Unicode.GetBytes(newValue));
-            w.Write((byte)oldValue.Length);
-            w.Write(Encoding.Unicode.GetBytes(oldValue));
+            BVarChar(w, newValue);
+            BVarChar(w, oldValue);
         });
 
         public void EnvChangeCollation() => Sized(0xE3, w =>
@@ -170,8 +168,7 @@ namespace TdsServer
         {
             w.Write((byte)1);
             w.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
-            w.Write((byte)"TdsServer".Length);
-            w.Write(Encoding.Unicode.GetBytes("TdsServer"));
+            BVarChar(w, "TdsServer");
             w.Write(new byte[] { 16, 0, 0x03, 0xE8 });
         });
 
@@ -237,7 +234,7 @@ namespace TdsServer
                         writer.Write(column.Size);
                         break;
                 }
-                BVarChar(column.Name);
+                BVarChar(writer, column.Name);
             }
         }
 
