@@ -109,17 +109,12 @@ namespace NexusAPIService
             LogEventLevel level = LogEventLevel.Information;
 
             //если указан уровень логирования в параметрах: -v|-debug|-i|-w|-e|-f, то мы должны назначить его
-            if (args.Length > 0 && "-vdiwef".Contains(args[0]))
+            if (args.Length > 0 && args[0].Length == 2 && args[0][0] == '-')
             {
-                // The outer check only proves that args[0] is a substring of "-vdiwef", so "-v"
-                // works but so do "-", "vd" or "". Indexing [1] throws on a one-character or empty
-                // argument, and any other second character falls through to the default of Fatal.
                 switch (args[0][1])
                 {
                     //г - *г*оворливый
                     case 'v': //verbose
-                    // The Cyrillic cases can never be reached, because the outer Contains check
-                    // only admits substrings of the Latin "-vdiwef".
                     case 'г': level = LogEventLevel.Verbose; break;
 
                     //д - *д*ебажный

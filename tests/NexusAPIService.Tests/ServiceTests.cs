@@ -1,5 +1,8 @@
 using System.Net;
+using System.Reflection;
 using Microsoft.Data.SqlClient;
+using Serilog.Core;
+using Serilog.Events;
 
 namespace NexusAPIService.Tests
 {
@@ -62,6 +65,18 @@ namespace NexusAPIService.Tests
             using var process = ServiceFixture.Start("--server=nosuchhost");
             Assert.True(process.WaitForExit(120_000));
             Assert.Equal(255, process.ExitCode);
+        }
+
+        [Fact]
+        public void FirstArgumentOfADashAndALetterSetsTheLogLevel()
+        {
+            MethodInfo getLoggingLevel = typeof(Program).GetMethod("GetLoggingLevel", BindingFlags.NonPublic | BindingFlags.Static);
+            LogEventLevel Level(params string[] args) => ((LoggingLevelSwitch)getLoggingLevel.Invoke(null, new object[] { args })).MinimumLevel;
+
+            Assert.Equal(LogEventLevel.Warning, Level("-w", "--server=localhost"));
+            Assert.Equal(LogEventLevel.Error, Level("-о"));
+            Assert.Equal(LogEventLevel.Information, Level("--server=localhost"));
+            Assert.Equal(LogEventLevel.Information, Level("-"));
         }
     }
 }
