@@ -43,7 +43,7 @@ namespace TdsServer
                     {
                         await AnswerAsync(tokens, type, payload);
                     }
-                    catch (NotSupportedException ex)
+                    catch (Exception ex)
                     {
                         tokens = new Tokens();
                         tokens.Error(50000, 16, ex.Message);
