@@ -71,8 +71,8 @@ namespace NexusAPIService
                             request = string.Format("", expeditie["referinta"], expeditie["tip"], expeditie["numar"]),
                             response = "PDF",
                             referinta = expeditie["referinta"],
-                            awb = expeditie["awb"],
-                            awb_id = expeditie["awb_id"],
+                            awb = awb,
+                            awb_id = id,
                             data = DateTime.Now,
                             pdf = pdf
                         };
@@ -124,9 +124,9 @@ namespace NexusAPIService
 
         private static async Task<JToken> RouteParcelsApiAsync(HttpClient client, DataRow expeditie)
         {
-            // With true, the site lookup sends the sender's city, county and address. The site it
-            // returns is then used as the recipient siteId.
-            int site = await SeriiColeteAsync(client, expeditie, true);
+            // With false, the site lookup sends the recipient's city, county and address. The site
+            // it returns is then used as the recipient siteId.
+            int site = await SeriiColeteAsync(client, expeditie, false);
 
             var req = new
             {
