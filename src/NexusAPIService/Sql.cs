@@ -126,14 +126,22 @@ namespace NexusAPIService
                     command.CommandText = query;
 
                     // The parameter objects are attached to this command, so the same SqlParameter
-                    // instances cannot be passed to another command at the same time.
+                    // instances cannot be passed to another command at the same time. They are
+                    // released when the call ends, so a later call can take them again.
                     if (parametri != null)
                     {
                         command.Parameters.AddRange(parametri);
                     }
 
-                    var result = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
-                    return result;
+                    try
+                    {
+                        var result = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+                        return result;
+                    }
+                    finally
+                    {
+                        command.Parameters.Clear();
+                    }
                 }
             }
             finally
@@ -176,9 +184,16 @@ namespace NexusAPIService
                         command.Parameters.AddRange(parametri);
                     }
 
-                    using (SqlDataReader dataReader = await command.ExecuteReaderAsync().ConfigureAwait(false))
+                    try
                     {
-                        dataTable.Load(dataReader);
+                        using (SqlDataReader dataReader = await command.ExecuteReaderAsync().ConfigureAwait(false))
+                        {
+                            dataTable.Load(dataReader);
+                        }
+                    }
+                    finally
+                    {
+                        command.Parameters.Clear();
                     }
                 }
             }
@@ -221,7 +236,14 @@ namespace NexusAPIService
                         command.Parameters.AddRange(parametri);
                     }
 
-                    result = await command.ExecuteScalarAsync().ConfigureAwait(false);
+                    try
+                    {
+                        result = await command.ExecuteScalarAsync().ConfigureAwait(false);
+                    }
+                    finally
+                    {
+                        command.Parameters.Clear();
+                    }
                 }
             }
             finally

@@ -1,3 +1,4 @@
+using System.Data;
 using System.Net;
 using System.Reflection;
 using Microsoft.Data.SqlClient;
@@ -77,6 +78,22 @@ namespace NexusAPIService.Tests
             Assert.Equal(LogEventLevel.Error, Level("-о"));
             Assert.Equal(LogEventLevel.Information, Level("--server=localhost"));
             Assert.Equal(LogEventLevel.Information, Level("-"));
+        }
+    }
+
+    public sealed class SqlTests
+    {
+        [Fact]
+        public async Task TheSameParametersServeAgainAfterACallHasEndedOrFailed()
+        {
+            using var connection = new SqlConnection(ServiceFixture.ConnectionString);
+            await connection.OpenAsync();
+            SqlParameter[] parameters = { new SqlParameter("id", "none") };
+
+            await Assert.ThrowsAsync<SqlException>(() => Sql.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM [dbo].[nosuch] WHERE [id]=@id", parameters, CommandType.Text, connection, 30));
+            Assert.Equal(0, await Sql.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM [dbo].[areq] WHERE [id]=@id", parameters, CommandType.Text, connection, 30));
+            Assert.Equal(0, (await Sql.ExecuteQueryAsync("SELECT [id] FROM [dbo].[areq] WHERE [id]=@id", parameters, CommandType.Text, connection, 30)).Rows.Count);
+            await Sql.ExecuteNonQueryAsync("DELETE FROM [dbo].[areq] WHERE [id]=@id", parameters, CommandType.Text, connection, 30);
         }
     }
 }
