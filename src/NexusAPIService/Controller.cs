@@ -22,6 +22,16 @@ namespace NexusAPIService
         public Controller(){ }
 
         /// <summary>
+        /// Lets the client of a route that writes its own body learn of a failure: an error
+        /// status, or a cut connection once the body has begun.
+        /// </summary>
+        private void ReportFailure()
+        {
+            if (Response.HasStarted) HttpContext.Abort();
+            else Response.StatusCode = StatusCodes.Status500InternalServerError;
+        }
+
+        /// <summary>
         /// sanatate apelare API
         /// </summary>
         [HttpPost]//folosit la monitorizare
@@ -100,6 +110,7 @@ namespace NexusAPIService
             {
                 Serilog.Log.ForContext("RemoteIpAddress", Request.HttpContext.Connection.RemoteIpAddress).ForContext(ResourceStrings.GetString(724713458), database).ForContext<Controller>().Error(ex
                     , ex.Message ?? string.Empty);
+                ReportFailure();
             }
         }
 
@@ -170,6 +181,7 @@ namespace NexusAPIService
             {
                 Serilog.Log.ForContext("RemoteIpAddress", Request.HttpContext.Connection.RemoteIpAddress).ForContext(ResourceStrings.GetString(724713458), ResourceStrings.GetString(724713442)).ForContext<Controller>().Error(ex
                     , ex.Message ?? string.Empty);
+                ReportFailure();
             }
         }
 
@@ -255,6 +267,10 @@ namespace NexusAPIService
                                     await stream.FlushAsync(HttpContext.RequestAborted).ConfigureAwait(false);
                                 }
                             }
+                            else
+                            {
+                                throw new Exception("nu am gasit document");
+                            }
                         }
                     }
                 }
@@ -263,6 +279,7 @@ namespace NexusAPIService
             {
                 Serilog.Log.ForContext("RemoteIpAddress", Request.HttpContext.Connection.RemoteIpAddress).ForContext(ResourceStrings.GetString(724713458), database).ForContext<Controller>().Error(ex
                     , ex.Message ?? string.Empty);
+                ReportFailure();
             }
         }
 

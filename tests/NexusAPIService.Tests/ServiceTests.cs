@@ -48,6 +48,7 @@ namespace NexusAPIService.Tests
             int before = await CountAsync();
 
             using HttpResponseMessage response = await service.Client.GetAsync($"http://127.0.0.1:{service.PortHttp}/api/v3/areq/{Guid.NewGuid()}");
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
 
             var deadline = DateTime.UtcNow.AddSeconds(20);
             while (await CountAsync() == before && DateTime.UtcNow < deadline)
