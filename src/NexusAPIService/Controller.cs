@@ -87,7 +87,8 @@ namespace NexusAPIService
                 if (sqlDataReader.HasRows)
                 {
                     char[] buffer = new char[0x7F1];
-                    byte[] encodedBuffer = new byte[0xFE2];
+                    byte[] encodedBuffer = new byte[System.Text.Encoding.UTF8.GetMaxByteCount(0x7F1)];
+                    System.Text.Encoder encoder = System.Text.Encoding.UTF8.GetEncoder();
                     Memory<char> charMemory = buffer.AsMemory();
 
                     int charsRead;
@@ -98,7 +99,7 @@ namespace NexusAPIService
                         do
                         {
                             charsRead = await tr.ReadAsync(charMemory, HttpContext.RequestAborted).ConfigureAwait(false);
-                            int bytesToWrite = System.Text.Encoding.UTF8.GetBytes(buffer, 0, charsRead, encodedBuffer, 0);
+                            int bytesToWrite = encoder.GetBytes(buffer, 0, charsRead, encodedBuffer, 0, charsRead == 0);
 
                             await base.Response.Body.WriteAsync(encodedBuffer, 0, bytesToWrite, HttpContext.RequestAborted).ConfigureAwait(false);
                             await base.Response.Body.FlushAsync(HttpContext.RequestAborted).ConfigureAwait(false);
@@ -149,7 +150,8 @@ namespace NexusAPIService
                 if (sqlDataReader.HasRows)
                 {
                     char[] buffer = new char[0x7F1];
-                    byte[] encodedBuffer = new byte[0xFE2];
+                    byte[] encodedBuffer = new byte[System.Text.Encoding.UTF8.GetMaxByteCount(0x7F1)];
+                    System.Text.Encoder encoder = System.Text.Encoding.UTF8.GetEncoder();
                     Memory<char> charMemory = buffer.AsMemory();
 
                     int charsRead = 0;
@@ -163,7 +165,7 @@ namespace NexusAPIService
                             do
                             {
                                 charsRead = await tr.ReadAsync(charMemory, HttpContext.RequestAborted).ConfigureAwait(false);
-                                bytesToWrite = System.Text.Encoding.UTF8.GetBytes(buffer, 0, charsRead, encodedBuffer, 0);
+                                bytesToWrite = encoder.GetBytes(buffer, 0, charsRead, encodedBuffer, 0, charsRead == 0);
                                 await base.Response.Body.WriteAsync(encodedBuffer, 0, bytesToWrite, HttpContext.RequestAborted).ConfigureAwait(false);
                                 await base.Response.Body.FlushAsync(HttpContext.RequestAborted).ConfigureAwait(false);
                             } while (charsRead > 0);
