@@ -1,6 +1,7 @@
 using Microsoft.Data.SqlClient;
 using System;
 using System.Data;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -106,6 +107,7 @@ internal sealed class ApiCredentials
                 SetUserId(table.Rows[0][ResourceStrings.GetString(724713108)].ToString().Trim());
                 SetPassword(table.Rows[0][ResourceStrings.GetString(724713095)].ToString().Trim());
                 SetDatabase(table.Rows[0][ResourceStrings.GetString(724709708)].ToString().Trim());
+                SetIsValid(CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(parts[1]), Encoding.UTF8.GetBytes(GetPassword())));
             }
         }
     }
