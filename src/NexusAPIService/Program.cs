@@ -109,7 +109,7 @@ namespace NexusAPIService
             LogEventLevel level = LogEventLevel.Information;
 
             //если указан уровень логирования в параметрах: -v|-debug|-i|-w|-e|-f, то мы должны назначить его
-            if (args.Length > 0 && args[0].Length == 2 && args[0][0] == '-')
+            if (args.Length > 0 && (args[0].Length == 2 || args[0] == "-debug") && args[0][0] == '-')
             {
                 switch (args[0][1])
                 {

@@ -77,6 +77,7 @@ namespace NexusAPIService.Tests
 
             Assert.Equal(LogEventLevel.Warning, Level("-w", "--server=localhost"));
             Assert.Equal(LogEventLevel.Error, Level("-о"));
+            Assert.Equal(LogEventLevel.Debug, Level("-debug"));
             Assert.Equal(LogEventLevel.Information, Level("--server=localhost"));
             Assert.Equal(LogEventLevel.Information, Level("-"));
         }
