@@ -132,7 +132,7 @@ namespace NexusAPIService
                 string descriere_livrare = rCommand["descriere_livrare"].ToString().Trim();
                 // An empty or non-numeric value leaves fixed_time at 0. It is then sent as null,
                 // and the serializer settings leave it out of the JSON.
-                int.TryParse(rCommand["@fixed_time"].ToString().Trim(), out int fixed_time);
+                int.TryParse(rCommand["fixed_time"].ToString().Trim(), out int fixed_time);
 
                 // Both lookups return null when nothing matches, and the indexing into them below
                 // then throws.
