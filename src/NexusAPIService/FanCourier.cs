@@ -129,7 +129,7 @@ namespace NexusAPIService
             continutCsv.Append(',');                                  //2. Plic
             continutCsv.Append(',');                                  //3. Descriere colet
             continutCsv.AppendFormat(ResourceStrings.GetString(724705565), dateLivrare[ResourceStrings.GetString(724706409)]);                            //4. Serviciu suplimentar Cont colector
-            continutCsv.AppendFormat(ResourceStrings.GetString(724705565), dateLivrare[ResourceStrings.GetString(724711436)]);                            //5. Valoare declarata colet
+            continutCsv.AppendFormat(CultureInfo.InvariantCulture, ResourceStrings.GetString(724705565), dateLivrare[ResourceStrings.GetString(724711436)]); //5. Valoare declarata colet
             // InvariantCulture keeps the decimal separator as '.', because a ',' would split the
             // value into two columns.
             continutCsv.AppendFormat(CultureInfo.InvariantCulture, ResourceStrings.GetString(724705544), dateLivrare[ResourceStrings.GetString(724711548)]); //6. Greutate (kg)
