@@ -217,7 +217,7 @@ namespace NexusAPIService
                 // The waybill id returned by TransmitereAWBAsync selects which waybill to
                 // download.
                 formular.Add(new StringContent(idAWB), ResourceStrings.GetString(724708594));
-                var raspunsHttp = await httpClient.PostAsync(ResourceStrings.GetString(724708605), formular);
+                using var raspunsHttp = await httpClient.PostAsync(ResourceStrings.GetString(724708605), formular);
                 raspunsHttp.EnsureSuccessStatusCode();
                 byte[] continut = await raspunsHttp.Content.ReadAsByteArrayAsync();
                 // An empty body counts as a failed download, so nothing empty is archived.
