@@ -130,8 +130,8 @@ namespace NexusAPIService
                 if (dataTable.Rows.Count == 0)
                     throw new Exception("nou gasit");
 
-                string ceva1 = dataTable.Rows[0]["procedura"].ToString().Trim();
-                string ceva2 = dataTable.Rows[0]["id"].ToString().Trim();
+                string tipContinut = dataTable.Rows[0]["procedura"].ToString().Trim();
+                string idCerere = dataTable.Rows[0]["id"].ToString().Trim();
 
                 Response.StatusCode = StatusCodes.Status200OK;
                 Response.ContentType = "text/plain";
@@ -143,7 +143,7 @@ namespace NexusAPIService
                 using SqlCommand sqlCmd = connection.CreateCommand();
                 sqlCmd.CommandTimeout = Sql.CommandTimeout;
                 sqlCmd.CommandType = CommandType.StoredProcedure;
-                sqlCmd.CommandText = $"[{ceva2.Replace("]", "]]")}" + ResourceStrings.GetString(724713392);
+                sqlCmd.CommandText = $"[{idCerere.Replace("]", "]]")}" + ResourceStrings.GetString(724713392);
                 sqlCmd.Parameters.AddWithValue("id", id);
 
                 using SqlDataReader sqlDataReader = await sqlCmd.ExecuteReaderAsync(CommandBehavior.SequentialAccess, HttpContext.RequestAborted).ConfigureAwait(false);
@@ -159,7 +159,7 @@ namespace NexusAPIService
 
                     while (await sqlDataReader.ReadAsync(HttpContext.RequestAborted).ConfigureAwait(false))
                     {
-                        if (ceva1 == "text/plain" || ceva1 == ResourceStrings.GetString(724709607))
+                        if (tipContinut == "text/plain" || tipContinut == ResourceStrings.GetString(724709607))
                         {
                             using TextReader tr = sqlDataReader.GetTextReader(0);
                             do
