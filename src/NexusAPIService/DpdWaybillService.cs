@@ -189,18 +189,18 @@ namespace NexusAPIService
 
         #region SeriiColeteAsync
 
-        private static async Task<int> SeriiColeteAsync(HttpClient client, DataRow expeditie, bool awb_cols_pl)
+        private static async Task<int> SeriiColeteAsync(HttpClient client, DataRow expeditie, bool siteExpeditor)
         {
-            // awb_cols_pl true picks the sender fields. False picks awb_cols_city, awb_cols_county
+            // siteExpeditor true picks the sender fields. False picks awb_cols_city, awb_cols_county
             // and recipient_address.
             var req = new
             {
                 userName = expeditie["username"],
                 password = expeditie["password"],
                 sumAutoPack = 642,
-                city = !awb_cols_pl ? expeditie["awb_cols_city"] : expeditie["sender_city"],
-                county = !awb_cols_pl ? expeditie["awb_cols_county"] : expeditie["sender_county"],
-                address = !awb_cols_pl ? expeditie["recipient_address"] : expeditie["sender_address"]
+                city = !siteExpeditor ? expeditie["awb_cols_city"] : expeditie["sender_city"],
+                county = !siteExpeditor ? expeditie["awb_cols_county"] : expeditie["sender_county"],
+                address = !siteExpeditor ? expeditie["recipient_address"] : expeditie["sender_address"]
             };
 
             string json = JsonConvert.SerializeObject(req);
@@ -232,11 +232,11 @@ namespace NexusAPIService
                 password = expeditie["password"],
                 outputFormat = "PDF",
                 paperSize = "A4",
-                parcels = rezultatRouteParcels["processedParcels"].Select(ex => new
+                parcels = rezultatRouteParcels["processedParcels"].Select(parcela => new
                 {
                     parcel = new
                     {
-                        id = ex["id"]
+                        id = parcela["id"]
                     }
                 }).ToArray()
             };
