@@ -40,11 +40,11 @@ namespace NexusAPIService
                 var base64EncodedAuthenticationString = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(authenticationString));
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", base64EncodedAuthenticationString);
 
-                JToken jwtLoginBody = await realizareAWBAsync(client, rSameday);
-                string codAWB = jwtLoginBody["awbNumber"].ToString();
+                JToken nodAWB = await realizareAWBAsync(client, rSameday);
+                string codAWB = nodAWB["awbNumber"].ToString();
                 // This cost is the value that realizareAWBAsync copied in from the service-type
                 // lookup. It is not the courier's own figure.
-                decimal taxa_transport = jwtLoginBody["awbCost"].ToObject<decimal>();
+                decimal taxa_transport = nodAWB["awbCost"].ToObject<decimal>();
 
                 SqlParameter[] parameters = new SqlParameter[] {
 					new SqlParameter("@al_logistica",  al_logistica),
@@ -59,9 +59,9 @@ namespace NexusAPIService
 
                 if (arhivare)
                 {
-                    int id_sameday = jwtLoginBody["parcelId"].ToObject<int>();
-                    var jwtLoginContent2 = await realizareAWB_PDFAsync(client, id_sameday);
-                    var service = new LegalEntityDocument<string, string, short, decimal, string, string, object, object, object, DateTime, byte[]>(
+                    int id_sameday = nodAWB["parcelId"].ToObject<int>();
+                    var continutAWB = await realizareAWB_PDFAsync(client, id_sameday);
+                    var documentAWB = new LegalEntityDocument<string, string, short, decimal, string, string, object, object, object, DateTime, byte[]>(
                         "atasareDocument", al_logistica, pl_logistica, id_logistica,
                         string.Format(ResourceStrings.GetString(724705844), rSameday["parcelNumber"], rSameday[ResourceStrings.GetString(724706957)], rSameday[ResourceStrings.GetString(724707064)]),
                         "AWB",
@@ -69,16 +69,16 @@ namespace NexusAPIService
                         rSameday["parcelDeliveryAddress"],
                         rSameday["parcelHeight"],
                         DateTime.Now,
-                        jwtLoginContent2
+                        continutAWB
                         );
                     SqlParameter[] parametersPDF = new SqlParameter[] {
-                        new SqlParameter("@jsonServiceLogToDB",JsonConvert.SerializeObject(service))
+                        new SqlParameter("@jsonServiceLogToDB",JsonConvert.SerializeObject(documentAWB))
                     };
                     await Sql.ExecuteNonQueryAsync("[pdfDocumentSave]", parametersPDF, CommandType.StoredProcedure, conexiune);
                 }
                 return (codAWB, taxa_transport);
             }
-			catch (Exception ex)
+			catch
 			{
 				// A bare throw keeps the original stack trace.
 				throw;
@@ -103,11 +103,9 @@ namespace NexusAPIService
                 }
 
                 // Only the first row is used if the function returns several.
-                DataRow rSameday = dt.Rows[0];
-
-                return rSameday;
+                return dt.Rows[0];
             }
-			catch (Exception ex)
+			catch
 			{
 				throw;
 			}
@@ -147,7 +145,7 @@ namespace NexusAPIService
                     string,
                     int,
                     object
-                    > jwtContent = new ShipmentDetails<int,
+                    > detaliiExpeditie = new ShipmentDetails<int,
                     AddressInfo<string, string, JToken, string, string>,
                     CustomerAddress<JToken, JToken, JToken, JToken, JToken, JToken, JToken>,
                     JToken,
@@ -180,31 +178,30 @@ namespace NexusAPIService
                         Convert.ToInt32(tipServiciu["jshopID"]),
                         (fixed_time != 0 ? (object)fixed_time : null)
                     );
-                Holder<ShipmentDetails<int, AddressInfo<string,string,JToken,string,string>, CustomerAddress<JToken,JToken,JToken,JToken,JToken,JToken,JToken>, JToken, int, int, int, int, string,int, object>> finalBody = new Holder<ShipmentDetails<int, AddressInfo<string,string,JToken,string,string>, CustomerAddress< JToken,JToken,JToken,JToken,JToken,JToken,JToken>, JToken, int, int, int, int, string,int, object>>(jwtContent);
+                Holder<ShipmentDetails<int, AddressInfo<string,string,JToken,string,string>, CustomerAddress<JToken,JToken,JToken,JToken,JToken,JToken,JToken>, JToken, int, int, int, int, string,int, object>> finalBody = new Holder<ShipmentDetails<int, AddressInfo<string,string,JToken,string,string>, CustomerAddress< JToken,JToken,JToken,JToken,JToken,JToken,JToken>, JToken, int, int, int, int, string,int, object>>(detaliiExpeditie);
                 // Ignoring nulls keeps optional fields out of the body instead of sending them as
                 // null.
-                var jwtLoginJson = JsonConvert.SerializeObject(finalBody, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-                using StringContent jwtLogin = new StringContent(jwtLoginJson, Encoding.UTF8, "application/json");
+                var cerereJson = JsonConvert.SerializeObject(finalBody, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+                using StringContent continutCerere = new StringContent(cerereJson, Encoding.UTF8, "application/json");
 
-                using var response = await client.PostAsync("api/awb", jwtLogin);
+                using var response = await client.PostAsync("api/awb", continutCerere);
                 // A non-success status throws here. A success status can still carry error = true,
                 // which is checked below.
                 response.EnsureSuccessStatusCode();
 
-                var jwtLoginContent = await response.Content.ReadAsStringAsync();
-                var jwtLoginBody = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(jwtLoginContent);
-                if ((bool)jwtLoginBody["error"])
+                var raspunsContinut = await response.Content.ReadAsStringAsync();
+                var raspunsJson = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(raspunsContinut);
+                if ((bool)raspunsJson["error"])
                 {
                     // The courier message becomes the exception text, and the full response body
                     // goes into the inner exception.
-                    throw new Exception(jwtLoginBody["message"].ToString(), new Exception(jwtLoginBody.ToString()));
+                    throw new Exception(raspunsJson["message"].ToString(), new Exception(raspunsJson.ToString()));
                 }
-                var nodAWB= jwtLoginBody["parcelsSummary"]["awbs"][0];
+                var nodAWB= raspunsJson["parcelsSummary"]["awbs"][0];
                 // The first waybill node is changed in place, so the node returned below already
                 // holds this cost.
                 nodAWB["awbCost"] = tipServiciu["awbCost"];
-                var T= jwtLoginBody["parcelsSummary"]["awbs"][0];
-                return T;
+                return nodAWB;
             }
             catch
             {
@@ -212,17 +209,15 @@ namespace NexusAPIService
             }
         }
 
-        private static async Task<byte[]> realizareAWB_PDFAsync(HttpClient client, int awbNumber)
+        private static async Task<byte[]> realizareAWB_PDFAsync(HttpClient client, int parcelId)
         {
 			try
 			{
                 // The parcel id goes in the path, and A6 is the page format requested.
-                using var response = await client.GetAsync(string.Format("api/awb/download/{0}/A6", awbNumber));
+                using var response = await client.GetAsync(string.Format("api/awb/download/{0}/A6", parcelId));
                 response.EnsureSuccessStatusCode();
 
-                var jwtLoginContent = await response.Content.ReadAsByteArrayAsync();
-
-                return jwtLoginContent;
+                return await response.Content.ReadAsByteArrayAsync();
             }
             catch
             {
