@@ -87,7 +87,7 @@ namespace NexusAPIService
                 if (sqlDataReader.HasRows)
                 {
                     char[] buffer = new char[0x7F1];
-                    byte[] encodedBuffer = new byte[System.Text.Encoding.UTF8.GetMaxByteCount(0x7F1)];
+                    byte[] encodedBuffer = new byte[System.Text.Encoding.UTF8.GetMaxByteCount(buffer.Length)];
                     System.Text.Encoder encoder = System.Text.Encoding.UTF8.GetEncoder();
                     Memory<char> charMemory = buffer.AsMemory();
 
@@ -150,7 +150,7 @@ namespace NexusAPIService
                 if (sqlDataReader.HasRows)
                 {
                     char[] buffer = new char[0x7F1];
-                    byte[] encodedBuffer = new byte[System.Text.Encoding.UTF8.GetMaxByteCount(0x7F1)];
+                    byte[] encodedBuffer = new byte[System.Text.Encoding.UTF8.GetMaxByteCount(buffer.Length)];
                     System.Text.Encoder encoder = System.Text.Encoding.UTF8.GetEncoder();
                     Memory<char> charMemory = buffer.AsMemory();
 
