@@ -208,7 +208,6 @@ namespace NexusAPIService
 
         private static async Task<byte[]> DescarcareAWBAsync(HttpClient httpClient, DataRow dateLivrare, string idAWB)
         {
-            byte[] continutAWB;
             using (var formular = new MultipartFormDataContent())
             {
                 formular.Add(new StringContent(dateLivrare[ResourceStrings.GetString(724709299)].ToString().Trim()), ResourceStrings.GetString(724709289));
@@ -225,9 +224,8 @@ namespace NexusAPIService
                 {
                     throw new Exception(ResourceStrings.GetString(724708573));
                 }
-                continutAWB = continut;
+                return continut;
             }
-            return continutAWB;
         }
 
         #endregion

@@ -135,8 +135,7 @@ namespace NexusAPIService
 
                     try
                     {
-                        var result = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
-                        return result;
+                        return await command.ExecuteNonQueryAsync().ConfigureAwait(false);
                     }
                     finally
                     {
